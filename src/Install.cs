@@ -23,9 +23,9 @@ public static class Install {
   /// </summary>
   public static void Atomic(string p,string s){ Directory.CreateDirectory(Path.GetDirectoryName(p)); var t=p+"."+Guid.NewGuid().ToString("N")+".tmp"; File.WriteAllText(t,s,new UTF8Encoding(false)); if(File.Exists(p))File.Replace(t,p,null);else File.Move(t,p);}
   public static void Extract(string zip,string folder){
-    // The trailing backslash stops a sibling folder that shares the prefix, such as "Prism2"
+    // The trailing separator stops a sibling folder that shares the prefix, such as "Prism2"
     // beside "Prism", from passing the containment check below.
-    Directory.CreateDirectory(folder); var fullRoot=Path.GetFullPath(folder).TrimEnd('\\')+"\\"; using(var z=ZipFile.OpenRead(zip)){
+    Directory.CreateDirectory(folder); var fullRoot=Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; using(var z=ZipFile.OpenRead(zip)){
       // The whole archive is rejected before anything is written if it has over 10000 entries or
       // declares over 500,000,000 uncompressed bytes.
       if(z.Entries.Count>10000 || z.Entries.Sum(e=>e.Length)>500000000L) throw new Exception("Het installatiearchief klopt niet.");
