@@ -20,9 +20,9 @@ public class Window : Form {
   /// </summary>
   public static async Task Download(string url,string path,string hash,string label,Action<string> status){
     status(label+" wordt gedownload…");
-    if(File.Exists(path)&&Install.Hash(path)==hash) return;
+    if(File.Exists(path)&&await Task.Run(()=>Install.Hash(path))==hash) return;
     using(var w=new WebClient()) await w.DownloadFileTaskAsync(new Uri(url),path);
-    if(Install.Hash(path)!=hash){ File.Delete(path); throw new Exception("De download van "+label+" is beschadigd. Probeer het opnieuw."); }
+    if(await Task.Run(()=>Install.Hash(path))!=hash){ File.Delete(path); throw new Exception("De download van "+label+" is beschadigd. Probeer het opnieuw."); }
   }
   [STAThread] static void Main(){ Application.EnableVisualStyles(); Application.Run(new Window()); }
 }
